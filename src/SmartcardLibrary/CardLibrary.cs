@@ -1,5 +1,6 @@
 using System.Linq;
 using P11AuxLibrary;
+using static P11AuxLibrary.P11Library;
 
 namespace SmartcardLibrary
 {
