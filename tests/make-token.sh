@@ -19,5 +19,5 @@ for n in 1 2 3; do
         softhsm2-util --import "$dir/key$n.pem" --token demo --label "key$n" --id "0$n" --pin 1234 > /dev/null
     fi
     pkcs11-tool --module "$module" --token-label demo --login --pin 1234 \
-        --write-object "$dir/cert$n.der" --type cert --id "0$n" --label "cert$n" > /dev/null 2>&1
+        --write-object "$dir/cert$n.der" --type cert --id "0$n" --label "cert$n" > /dev/null
 done

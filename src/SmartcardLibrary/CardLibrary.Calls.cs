@@ -10,7 +10,7 @@ namespace SmartcardLibrary
 {
     /// <summary>
     /// This part of CardLibrary loads the PKCS#11 driver, selects a slot, logs in and fills the
-    /// native tables that the getters walk. Each call hands back OK, one of this library's 100x
+    /// native tables that the getters walk. Each call hands back OK, one of this library's 1001-1004
     /// codes, or the CK_RV of the PKCS#11 call that failed.
     /// </summary>
     public unsafe partial class CardLibrary
@@ -63,15 +63,8 @@ namespace SmartcardLibrary
                 return INIT_FUNCTION_LIST_NOT_FOUND;
             }
 
-            try
-            {
-                m_pSlotInfo = OpenLibrary(p11DriverPath, out CSlotNum);
-            }
-            catch (Pkcs11Exception e)
-            {
-                return (int)e.RV;
-            }
-            return CSlotNum == 0 ? INIT_NO_SLOT_FOUND : OK;
+            int result = pkcs11Result(() => m_pSlotInfo = OpenLibrary(p11DriverPath, out CSlotNum));
+            return result == OK && CSlotNum == 0 ? INIT_NO_SLOT_FOUND : result;
         }
 
         public static int getSlotInfo(int slotIndex)
@@ -81,17 +74,12 @@ namespace SmartcardLibrary
                 return SLOT_INDEX_INVALID;
             }
             clearSelection();
-            try
+            return pkcs11Result(() =>
             {
                 hcSelectedToken = OpenSlot(slotIndex);
                 m_pMechanismCode = ReadMechanisms(out m_iMechanismNum);
                 readObjectTables();
-            }
-            catch (Pkcs11Exception e)
-            {
-                return (int)e.RV;
-            }
-            return OK;
+            });
         }
 
         public static int tokenLogin(string pin)
@@ -100,17 +88,12 @@ namespace SmartcardLibrary
             {
                 return -1;
             }
-            try
+            return pkcs11Result(() =>
             {
                 Login(pin);
                 // Private keys are visible only once logged in, so the tables are read again.
                 readObjectTables();
-            }
-            catch (Pkcs11Exception e)
-            {
-                return (int)e.RV;
-            }
-            return OK;
+            });
         }
 
         public static int getMechanismInfo(int mechanismCode)
@@ -121,15 +104,7 @@ namespace SmartcardLibrary
             }
             Free(hcMechanismInfo);
             hcMechanismInfo = null;
-            try
-            {
-                hcMechanismInfo = ReadMechanismInfo(mechanismCode);
-            }
-            catch (Pkcs11Exception e)
-            {
-                return (int)e.RV;
-            }
-            return OK;
+            return pkcs11Result(() => hcMechanismInfo = ReadMechanismInfo(mechanismCode));
         }
 
         /// <summary>
@@ -155,8 +130,22 @@ namespace SmartcardLibrary
         }
 
         //-----------------------------------------------------------
-        // Release
+        // Helpers and release
         //-----------------------------------------------------------
+
+        // Runs the PKCS#11 part of a call: OK, or the CK_RV of the PKCS#11 call that failed.
+        private static int pkcs11Result(Action work)
+        {
+            try
+            {
+                work();
+            }
+            catch (Pkcs11Exception e)
+            {
+                return (int)e.RV;
+            }
+            return OK;
+        }
 
         private static void readObjectTables()
         {
