@@ -157,8 +157,9 @@ namespace P11AuxLibrary
             List<IObjectAttribute> template = new List<IObjectAttribute> { m_factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, objectClass) };
             if (objectClass != CKO.CKO_CERTIFICATE)
                 template.Add(m_factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+            List<CKA> attributeTypes = attributes.ToList();
             List<byte[][]> entries = m_session.FindAllObjects(template)
-                .Select(handle => m_session.GetAttributeValue(handle, attributes.ToList())
+                .Select(handle => m_session.GetAttributeValue(handle, attributeTypes)
                     .Select(attribute => attribute.GetValueAsByteArray() ?? new byte[0]).ToArray())
                 .ToList();
             count = entries.Count;
