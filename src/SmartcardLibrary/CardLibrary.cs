@@ -34,8 +34,8 @@ namespace SmartcardLibrary
         public const int INIT_FUNCTION_LIST_NOT_FOUND = 1002; 				   // Found dll, but cannot load function list
         public const int INIT_NO_SLOT_FOUND = 1003; 							   // No slot found. Return nr. of slots
         public const int SLOT_INDEX_INVALID = 1004; 							   // Parameter slotindex supplied to getSlotInfo function is out of bounds. 
-        public const int PIN_INCORRECT = 160; 								   // Returned by TokenLogin function. (CU_PIN_INCORRECT)
-        public const int PIN_LOCKED = 164;                                        // Returned by TokenLogin function. (CUR_AUTH_BLOCKED)
+        public const int PIN_INCORRECT = 160; 								   // Returned by TokenLogin function. (CKR_PIN_INCORRECT)
+        public const int PIN_LOCKED = 164;                                        // Returned by TokenLogin function. (CKR_PIN_LOCKED)
         public const int USER_ALREADY_LOGGED_IN = 256;						   // Returned by TokenLogin function. (CKR_USER_ALREADY_LOGGED_IN)
 
         //-----------------------------------------------------------
