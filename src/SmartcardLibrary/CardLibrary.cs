@@ -1,4 +1,3 @@
-using System.Linq;
 using P11AuxLibrary;
 using static P11AuxLibrary.P11Library;
 
