@@ -602,7 +602,7 @@ namespace SmartcardLibrary
 
             // This indexes m_pMechanismCode as an array of 4-byte ints, so index 2 reads bytes 8
             // to 11. Only indices below getMechanismCount() refer to loaded codes.
-            return *(((int *)m_pMechanismCode) + mechanismIndex);
+            return *(m_pMechanismCode + mechanismIndex);
         }
 
         /// <summary>
