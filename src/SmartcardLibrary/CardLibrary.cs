@@ -320,8 +320,8 @@ namespace SmartcardLibrary
                 // shorter of the two IDs.
                 if (len == GetCertificateIdLen(((CertificateInToken *)((byte *)m_pCertInToken + currentPos))))
                 {
-                    byte* idPtr1 = GetPrivateKeyId(curStruct);
-                    byte* idPtr2 = GetCertificateId(((CertificateInToken *)((byte *)m_pCertInToken + currentPos)));
+                    byte* keyIdPtr = GetPrivateKeyId(curStruct);
+                    byte* certIdPtr = GetCertificateId(((CertificateInToken *)((byte *)m_pCertInToken + currentPos)));
                     // When both IDs have length zero, they count as matching, and an empty array
                     // is returned instead of null.
                     if (len <= 0)
@@ -331,11 +331,11 @@ namespace SmartcardLibrary
                     int j = 0;
                     // The loop stops at the first differing byte. It returns once j reaches len,
                     // meaning all len bytes were equal.
-                    while (*idPtr1 == *idPtr2)
+                    while (*keyIdPtr == *certIdPtr)
                     {
                         j++;
-                        idPtr1++;
-                        idPtr2++;
+                        keyIdPtr++;
+                        certIdPtr++;
                         if (j == len)
                         {
                             //found the match
