@@ -17,16 +17,16 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             // Each call to PrepareConstrainedRegions marks the following try block as a
             // constrained region, so the finally that releases the lock is prepared in advance.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // The ref flag overload sets flag only once the lock is actually taken, so the
+                // The ref overload sets lockTaken only once the lock is actually taken, so the
                 // finally releases it only in that case.
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // The handler is prepared ahead of time, so calling it during unload does not need
                 // just-in-time compilation at that point.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -34,7 +34,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -60,12 +60,12 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler isolatedTaskAppDomainUnload = new EventHandler(SingletonDomainUnload);
+            EventHandler unloadHandler = new EventHandler(SingletonDomainUnload);
             AppDomain cd = AppDomain.CurrentDomain;
             // The handler subscribes to both events because the default domain raises ProcessExit
             // rather than DomainUnload, so cleanup still runs in either case.
-            cd.DomainUnload += isolatedTaskAppDomainUnload;
-            cd.ProcessExit += isolatedTaskAppDomainUnload;
+            cd.DomainUnload += unloadHandler;
+            cd.ProcessExit += unloadHandler;
         }
 
         //---------------------------------------------------------------------------------
@@ -76,12 +76,12 @@ namespace CrtImplementationDetails
         [PrePrepareMethod]
         private void SingletonDomainUnload(Object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Enumerating a Stack goes from the top down, which gives the reverse-registration
                 // order. The lock prevents AddHandler from changing the stack during the run.
                 foreach (EventHandler eh in this)
@@ -91,7 +91,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
